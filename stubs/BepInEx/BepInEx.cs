@@ -112,8 +112,13 @@ namespace BepInEx.Configuration
     public class ConfigFile
     {
         private readonly string path;
+        private readonly List<string> lines;
 
-        public ConfigFile(string path) { this.path = path; }
+        public ConfigFile(string path)
+        {
+            this.path = path;
+            lines = File.Exists(path) ? File.ReadAllLines(path).ToList() : new List<string>();
+        }
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
             Bind(section, key, defaultValue, new ConfigDescription(description));
@@ -124,7 +129,6 @@ namespace BepInEx.Configuration
         /// </summary>
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription)
         {
-            List<string> lines = File.Exists(path) ? File.ReadAllLines(path).ToList() : new List<string>();
             int start = lines.FindIndex(l => l.Trim() == $"[{section}]");
             if (start < 0)
             {
