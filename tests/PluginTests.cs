@@ -88,9 +88,9 @@ namespace Tests
         public void TranslationFile_Rules()
         {
             Start("// New Game = 注释\n  // Options = 注释\n\nOptions\n=Options = 无键\n" +
-                  " New  game = 新游戏\nNEW GAME = 重复\nScore = 分=数\nHelp = 帮\\n助\n");
+                  " New  game = 新游戏\nNEW GAME = 重复\nScore = 分=数\nHelp = 帮\\n助\nStart\\nGame = 开始\n");
 
-            var expected = new Dictionary<string, string> { ["NEWGAME"] = "新游戏", ["SCORE"] = "分=数", ["HELP"] = "帮\n助" };
+            var expected = new Dictionary<string, string> { ["NEWGAME"] = "新游戏", ["SCORE"] = "分=数", ["HELP"] = "帮\n助", ["STARTGAME"] = "开始" };
             Assert.Equal(expected.OrderBy(e => e.Key), LanguageFrameworkPlugin.Translates.OrderBy(e => e.Key));
         }
 

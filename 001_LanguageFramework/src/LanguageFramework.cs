@@ -222,11 +222,11 @@ namespace LanguageFramework
                     int separatorIndex = line.IndexOf('=');
                     if (separatorIndex > 0)
                     {
-                        string original = FormatKey(line.Substring(0, separatorIndex));
+                        string original = FormatKey(line.Substring(0, separatorIndex).Replace("\\n", "\n"));
                         string translated = line.Substring(separatorIndex + 1).Trim();
-                        // A literal backslash-n in the file becomes a real line break in the
-                        // translation. TranslateAll writes line breaks out as backslash-n when
-                        // logging, so a copied untranslated line keeps its layout.
+                        // A literal backslash-n in the file becomes a real line break in the key
+                        // and the translation. TranslateAll writes line breaks out as backslash-n
+                        // when logging, so a copied untranslated line matches and keeps its layout.
                         translated = translated.Replace("\\n", "\n");
 
                         // When a key appears twice, the first occurrence wins. Later duplicates,
@@ -295,7 +295,7 @@ namespace LanguageFramework
                         fontReplaced++;
                     }
                 }
-                else if (!string.IsNullOrEmpty(originalText) && !string.IsNullOrEmpty(originalText.Trim()))
+                else if (!string.IsNullOrEmpty(originalText) && !string.IsNullOrEmpty(originalText.Trim()) && !_translates.ContainsValue(originalText))
                 {
                     // Line breaks are escaped so each entry stays on one line, in the "text = "
                     // format the translation file reads.
