@@ -55,7 +55,7 @@ namespace LanguageFramework
         private void Awake()
         {
             Instance = this;
-            _logger = base.Logger;
+            _logger = Logger;
             _assetsPath = Path.Combine(Path.GetDirectoryName(Info.Location), "Assets");
 
             InitConfig();
@@ -64,15 +64,14 @@ namespace LanguageFramework
             {
                 Directory.CreateDirectory(_assetsPath);
                 _logger.LogWarning($"已创建 Assets 目录: {_assetsPath}");
-                _logger.LogWarning($"请将 translate.txt 放入该目录");
+                _logger.LogWarning("请将 translate.txt 放入该目录");
             }
 
             LoadFonts();
 
             ParseTranslateFile();
 
-            var harmonyInstance = new Harmony(GUID);
-            harmonyInstance.PatchAll();
+            new Harmony(GUID).PatchAll();
 
             _logger.LogInfo("Harmony patches 已应用");
             _logger.LogInfo($"LanguageFramework 已加载，共 {_translates.Count} 条翻译");
@@ -619,14 +618,13 @@ namespace LanguageFramework
             if (!ShouldTranslate(path))
                 return;
             
-            string original = value;
             string translated = LanguageFrameworkPlugin.TryTranslateText(value);
             
             // A reference comparison is not involved here: TryTranslateText returns the same
             // string when nothing matches, so an equal value means there was no translation. An
             // entry whose translation equals its source text therefore never triggers the font
             // swap.
-            if (translated != original)
+            if (translated != value)
             {
                 value = translated;
                 
